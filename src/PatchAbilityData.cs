@@ -1606,6 +1606,7 @@ namespace Launcher
                         LogInfo("FAILED ability object " + destId + " not findable after insert");
                         continue;
                     }
+                    TryFindAbilityObjectOff(raw, 8010, out cgOff, out cgStride);
                     LogInfo("ability object INSERT " + destId + " stride133 between neighbors career "
                         + ReadCareerPackage(raw, destOff, defaultStride) + " @+" + AbilityObjectCareerOff133);
                 }
