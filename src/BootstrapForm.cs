@@ -116,7 +116,7 @@ namespace Launcher
             _inet.Enabled = false;
 
             // The radio choice is read on the UI thread before the worker starts. The worker only
-            // touches controls through BeginInvoke.
+            // touches controls through Post.
             bool lan = _lan.Checked;
             _status.Text = lan ? "Starting House LAN install…" : "Starting Internet install…";
             _bar.Style = ProgressBarStyle.Marquee;
@@ -155,7 +155,7 @@ namespace Launcher
                     Report("Install complete.", 100, 100);
                     // Results are applied on the UI thread. InstallRoot is set before Close so the
                     // caller sees it once the dialog returns OK.
-                    BeginInvoke(new Action(() =>
+                    Post(new Action(() =>
                     {
                         InstallRoot = root;
                         _busy = false;
@@ -168,7 +168,7 @@ namespace Launcher
                     // The message is built on the worker before marshalling, so the UI callback
                     // only displays it.
                     string msg = TlsConfig.FriendlyError(ex);
-                    BeginInvoke(new Action(() =>
+                    Post(new Action(() =>
                     {
                         _busy = false;
                         _go.Enabled = true;
@@ -208,7 +208,7 @@ namespace Launcher
             // dropped instead of being marshalled.
             if (IsDisposed)
                 return;
-            BeginInvoke(new Action(() =>
+            Post(new Action(() =>
             {
                 // A total of zero or less means the size is unknown, so the bar switches to
                 // marquee and shows only the message.
@@ -236,6 +236,16 @@ namespace Launcher
                     _status.Text = msg;
                 }
             }));
+        }
+
+        /// <summary>
+        /// Marshals a worker's update to the UI thread. Once the window is closed, the update is
+        /// dropped instead of throwing on the worker.
+        /// </summary>
+        private void Post(Action update)
+        {
+            try { BeginInvoke(update); }
+            catch (InvalidOperationException) { }
         }
 
         /// <summary>

@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Launcher.Tests
@@ -19,6 +21,7 @@ namespace Launcher.Tests
         readonly List<string> ranges = new List<string>();
         HttpListener server;
         bool honorRange = true;
+        ManualResetEvent hold;
 
         static byte[] Package()
         {
@@ -40,7 +43,7 @@ namespace Launcher.Tests
         }
 
         // Serves the package as Setup.exe on 127.0.0.1, answering a Range request with 206 when
-        // honorRange is set.
+        // honorRange is set, and only once hold is set when there is one.
         void Serve()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -60,6 +63,7 @@ namespace Launcher.Tests
                         HttpListenerContext c = server.GetContext();
                         string range = c.Request.Headers["Range"];
                         lock (ranges) ranges.Add(range);
+                        if (hold != null) hold.WaitOne();
                         int from = range != null && honorRange ? int.Parse(range.Substring(6).TrimEnd('-')) : 0;
                         if (from > 0)
                         {
@@ -93,6 +97,28 @@ namespace Launcher.Tests
             Assert.True(File.Exists(Path.Combine(launcherDir, "Launcher.exe.config")));
             Assert.Equal("internet", File.ReadAllText(Path.Combine(launcherDir, "server-mode.txt")));
             Assert.Contains((long)package.Length, totals);
+        }
+
+        [Fact]
+        public void Closing_the_installer_mid_download_lets_the_install_end_quietly()
+        {
+            hold = new ManualResetEvent(false);
+            Serve();
+            var form = new BootstrapForm();
+            form.Show();
+            form.Controls.OfType<TextBox>().Single().Text = Root;
+            ((Button)form.AcceptButton).PerformClick();
+            while (ranges.Count == 0) Thread.Sleep(10);
+            form.Close();
+            hold.Set();
+
+            // Without a window to report to, the worker must finish without throwing, which
+            // would end the process.
+            string mode = Path.Combine(Root, "Launcher", "server-mode.txt");
+            for (int i = 0; i < 1000 && !File.Exists(mode); i++) Thread.Sleep(10);
+            Thread.Sleep(500);
+            Assert.True(form.IsDisposed);
+            Assert.True(File.Exists(mode));
         }
 
         [Theory]
