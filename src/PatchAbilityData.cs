@@ -579,9 +579,7 @@ namespace Launcher
                 long hash = MYP.HashWAR(path);
                 bool isDesc = path.IndexOf("desc", StringComparison.OrdinalIgnoreCase) >= 0
                     || path.IndexOf("tooltip", StringComparison.OrdinalIgnoreCase) >= 0;
-                bool names = !isDesc;
-                bool desc = isDesc;
-                if (!PatchHash(myp, hash, names, desc))
+                if (!PatchHash(myp, hash, !isDesc, isDesc))
                     continue;
                 patchedHashes.Add(hash);
                 patchedStringTables++;
@@ -1022,7 +1020,7 @@ namespace Launcher
                 return false;
             string text = Encoding.ASCII.GetString(myp.ReadFile(myp.Enteries[AbilitiesCsvHash]));
             int start = text.IndexOf("1430,Myrmidia", StringComparison.Ordinal);
-            string head = start >= 0 ? text.Substring(start, Math.Min(StockTauntIconId, text.Length - start)) : "(missing)";
+            string head = start >= 0 ? text.Substring(start, Math.Min(90, text.Length - start)) : "(missing)";
             bool cgCsv = head.IndexOf("," + CompellingGloryCsvIconId + "," + CompellingGloryCsvIconId + ",", StringComparison.Ordinal) >= 0;
             bool csvOk = cgCsv;
             for (int i = 1; i < TankAuraCsvIcons.Length; i++)
@@ -1456,11 +1454,11 @@ namespace Launcher
                 if (TryGetApCdIdOff(apcd, 8010, out cgRow))
                 {
                     int cgRowStart = cgRow - ApCdIdInRow;
-                    int cgAp = apcd[cgRow + KotbsAuraIconId];
+                    int cgAp = apcd[cgRow + 20];
                     int cgCd = BitConverter.ToInt32(apcd, cgRowStart);
                     int cgEffectOff = cgRowStart + ApCdEffectInRow;
                     int cgEffect = apcd[cgEffectOff] | (apcd[cgEffectOff + 1] << 8);
-                    bool cgOk = cgAp == 0 && cgCd == Min148EntryCount && cgEffect == MyrmidiaFuryEffectId;
+                    bool cgOk = cgAp == 0 && cgCd == 4500 && cgEffect == MyrmidiaFuryEffectId;
                     LogInfo("verify 8010 AP/CD AP=" + cgAp + " CDms=" + cgCd + " effect=" + cgEffect
                         + " (want " + MyrmidiaFuryEffectId + " → csv Icon " + CompellingGloryCsvIconId
                         + " → abi_em_compellingglory) ok=" + cgOk);
@@ -1485,7 +1483,7 @@ namespace Launcher
                     int rowStart = idOff - ApCdIdInRow;
                     int effectOff = rowStart + ApCdEffectInRow;
                     int effect = apcd[effectOff] | (apcd[effectOff + 1] << 8);
-                    int apTier = apcd[idOff + KotbsAuraIconId];
+                    int apTier = apcd[idOff + 20];
                     bool auraOk = (apTier == 0 && effect == wantEffectVerify && effect != StandStrongEffectId);
                     LogInfo("verify " + destId + " AP/CD AP=" + apTier + " effect=" + effect
                         + " (want " + wantEffectVerify + ", not " + StandStrongEffectId + ") ok=" + auraOk);
@@ -1750,7 +1748,7 @@ namespace Launcher
             clone[0] = (byte)(destId & 0xff);
             clone[1] = (byte)((destId >> 8) & 0xff);
             clone[AbilityObjectIconOff] = (byte)(iconId & 0xff);
-            clone[46] = (byte)((iconId >> 8) & 0xff);
+            clone[AbilityObjectIconOff + 1] = (byte)((iconId >> 8) & 0xff);
             ClearAbilityObjectUsability(clone, 0, AbilityObjectStride);
             PaintDestIcon(clone, 0, AbilityObjectStride, destId, iconId);
             return clone;
@@ -2688,29 +2686,29 @@ namespace Launcher
         private static readonly Dictionary<int, int> TankAuraCardTemplates =
             new Dictionary<int, int>
             {
-                { 8010, 8006 },
-                { 1389, 8006 },
-                { 1697, 8006 },
-                { 8305, 8006 },
-                { 8991, 8006 },
-                { 9322, 8006 },
-                { 9227, 8006 },
-                { 1620, 8006 },
-                { 9631, 8006 },
-                { 8609, 8006 },
-                { 1920, 8006 },
-                { 8155, 8006 },
-                { 8102, 8006 },
-                { 9156, 8006 },
-                { 1467, 8006 },
-                { 9196, 8006 },
-                { 1504, 8006 },
-                { 9518, 8006 },
-                { 9452, 8006 },
-                { 8388, 8006 },
-                { 1696, 8006 },
-                { 8468, 8006 },
-                { 1880, 8006 }
+                { 8010, SelfToggleTemplateId },
+                { 1389, SelfToggleTemplateId },
+                { 1697, SelfToggleTemplateId },
+                { 8305, SelfToggleTemplateId },
+                { 8991, SelfToggleTemplateId },
+                { 9322, SelfToggleTemplateId },
+                { 9227, SelfToggleTemplateId },
+                { 1620, SelfToggleTemplateId },
+                { 9631, SelfToggleTemplateId },
+                { 8609, SelfToggleTemplateId },
+                { 1920, SelfToggleTemplateId },
+                { 8155, SelfToggleTemplateId },
+                { 8102, SelfToggleTemplateId },
+                { 9156, SelfToggleTemplateId },
+                { 1467, SelfToggleTemplateId },
+                { 9196, SelfToggleTemplateId },
+                { 1504, SelfToggleTemplateId },
+                { 9518, SelfToggleTemplateId },
+                { 9452, SelfToggleTemplateId },
+                { 8388, SelfToggleTemplateId },
+                { 1696, SelfToggleTemplateId },
+                { 8468, SelfToggleTemplateId },
+                { 1880, SelfToggleTemplateId }
             };
 
         // Career package byte written at +125 of each ability object.
@@ -2747,28 +2745,28 @@ namespace Launcher
             new Dictionary<int, int>
         {
             { 8010, KotbsAuraIconId },
-            { 1389, 20 }, // Kotbs
-            { 1697, 20 }, // Kotbs
-            { 8305, 20 }, // Kotbs
-            { 8991, 20 }, // Kotbs
-            { 9322, 20 }, // Kotbs
-            { 9227, 20 }, // Healer
-            { 1620, 20 }, // Healer
-            { 9631, 20 }, // Healer
-            { 8609, 20 }, // Healer
-            { 1920, 20 }, // Healer
-            { 8155, 20 }, // DPS
-            { 8102, 20 }, // DPS
-            { 9156, 20 }, // DPS
-            { 1467, 20 }, // DPS
-            { 9196, 20 }, // DPS
-            { 1504, 20 }, // DPS
-            { 9518, 20 }, // DPS
-            { 9452, 20 }, // DPS
-            { 8388, 20 }, // DPS
-            { 1696, 20 }, // DPS
-            { 8468, 20 }, // DPS
-            { 1880, 20 }  // DPS
+            { 1389, KotbsAuraIconId }, // Kotbs
+            { 1697, KotbsAuraIconId }, // Kotbs
+            { 8305, KotbsAuraIconId }, // Kotbs
+            { 8991, KotbsAuraIconId }, // Kotbs
+            { 9322, KotbsAuraIconId }, // Kotbs
+            { 9227, KotbsAuraIconId }, // Healer
+            { 1620, KotbsAuraIconId }, // Healer
+            { 9631, KotbsAuraIconId }, // Healer
+            { 8609, KotbsAuraIconId }, // Healer
+            { 1920, KotbsAuraIconId }, // Healer
+            { 8155, KotbsAuraIconId }, // DPS
+            { 8102, KotbsAuraIconId }, // DPS
+            { 9156, KotbsAuraIconId }, // DPS
+            { 1467, KotbsAuraIconId }, // DPS
+            { 9196, KotbsAuraIconId }, // DPS
+            { 1504, KotbsAuraIconId }, // DPS
+            { 9518, KotbsAuraIconId }, // DPS
+            { 9452, KotbsAuraIconId }, // DPS
+            { 8388, KotbsAuraIconId }, // DPS
+            { 1696, KotbsAuraIconId }, // DPS
+            { 8468, KotbsAuraIconId }, // DPS
+            { 1880, KotbsAuraIconId }  // DPS
         };
 
         // CG keeps 1430; every other aura gets its own effect id.
@@ -2818,30 +2816,30 @@ namespace Launcher
 
         private static readonly AuraIconSpec[] TankAuraCsvIcons =
         {
-            new AuraIconSpec(1430, 8079, "abi_em_compellingglory.dds", "Myrmidia's Fury"),
-            new AuraIconSpec(28801, 8080, "abi_em_oathtakersgrudge.dds", "Oathtaker Aura Icon"),
-            new AuraIconSpec(28802, 8081, "abi_em_dabiggest.dds", "Da Biggest Aura Icon"),
-            new AuraIconSpec(28803, 8082, "abi_em_voidgrip.dds", "Void Grip Aura Icon"),
-            new AuraIconSpec(28804, 8083, "abi_em_vaulsretribution.dds", "Vaul Aura Icon"),
-            new AuraIconSpec(28805, 8084, "abi_em_graveattraction.dds", "Grave Aura Icon"),
-            new AuraIconSpec(28806, 8085, "abi_em_sigmarsradiance.dds", "Sigmar Radiance Icon"),
-            new AuraIconSpec(28807, 8086, "abi_em_ishasembrace.dds", "Isha Embrace Icon"),
-            new AuraIconSpec(28808, 8087, "abi_em_ancestorshearth.dds", "Ancestor Hearth Icon"),
-            new AuraIconSpec(28809, 8088, "abi_em_bloodcovenant.dds", "Blood Covenant Icon"),
-            new AuraIconSpec(28810, 8089, "abi_em_harbingersbloom.dds", "Harbinger Bloom Icon"),
-            new AuraIconSpec(28811, 8090, "abi_em_gorksgreenglow.dds", "Gork Green Glow Icon"),
-            new AuraIconSpec(28812, 8091, "abi_em_aqshysradiance.dds", "Aqshy Radiance Icon"),
-            new AuraIconSpec(28813, 8092, "abi_em_righteousconflagration.dds", "Righteous Conflag Icon"),
-            new AuraIconSpec(28814, 8093, "abi_em_khaineswhisper.dds", "Khaine Whisper Icon"),
-            new AuraIconSpec(28815, 8094, "abi_em_grimnirsfrenzy.dds", "Grimnir Frenzy Icon"),
-            new AuraIconSpec(28816, 8095, "abi_em_chraceanpride.dds", "Chracean Pride Icon"),
-            new AuraIconSpec(28817, 8096, "abi_em_flakshrapnel.dds", "Flak Shrapnel Icon"),
-            new AuraIconSpec(28818, 8097, "abi_em_dharsvortex.dds", "Dhar Vortex Icon"),
-            new AuraIconSpec(28819, 8098, "abi_em_venomousshroud.dds", "Venomous Shroud Icon"),
-            new AuraIconSpec(28820, 8099, "abi_em_giftofthechangeling.dds", "Changeling Gift Icon"),
-            new AuraIconSpec(28821, 8100, "abi_em_waaaghchop.dds", "Waaagh Chop Icon"),
-            new AuraIconSpec(28822, 8101, "abi_em_diskofdhar.dds", "Disk of Dhar Icon"),
-            new AuraIconSpec(28823, 8102, "abi_em_bitingswarm.dds", "Biting Swarm Icon")
+            new AuraIconSpec(MyrmidiaFuryEffectId, CompellingGloryCsvIconId, "abi_em_compellingglory.dds", "Myrmidia's Fury"),
+            new AuraIconSpec(OathtakerEffectId, OathtakerCsvIconId, "abi_em_oathtakersgrudge.dds", "Oathtaker Aura Icon"),
+            new AuraIconSpec(DaBiggestEffectId, DaBiggestCsvIconId, "abi_em_dabiggest.dds", "Da Biggest Aura Icon"),
+            new AuraIconSpec(VoidGripEffectId, VoidGripCsvIconId, "abi_em_voidgrip.dds", "Void Grip Aura Icon"),
+            new AuraIconSpec(VaulsEffectId, VaulsCsvIconId, "abi_em_vaulsretribution.dds", "Vaul Aura Icon"),
+            new AuraIconSpec(GraveEffectId, GraveCsvIconId, "abi_em_graveattraction.dds", "Grave Aura Icon"),
+            new AuraIconSpec(SigmarsRadianceEffectId, SigmarsRadianceCsvIconId, "abi_em_sigmarsradiance.dds", "Sigmar Radiance Icon"),
+            new AuraIconSpec(IshasEmbraceEffectId, IshasEmbraceCsvIconId, "abi_em_ishasembrace.dds", "Isha Embrace Icon"),
+            new AuraIconSpec(AncestorsHearthEffectId, AncestorsHearthCsvIconId, "abi_em_ancestorshearth.dds", "Ancestor Hearth Icon"),
+            new AuraIconSpec(BloodCovenantEffectId, BloodCovenantCsvIconId, "abi_em_bloodcovenant.dds", "Blood Covenant Icon"),
+            new AuraIconSpec(HarbingersBloomEffectId, HarbingersBloomCsvIconId, "abi_em_harbingersbloom.dds", "Harbinger Bloom Icon"),
+            new AuraIconSpec(GorksGreenGlowEffectId, GorksGreenGlowCsvIconId, "abi_em_gorksgreenglow.dds", "Gork Green Glow Icon"),
+            new AuraIconSpec(AqshysRadianceEffectId, AqshysRadianceCsvIconId, "abi_em_aqshysradiance.dds", "Aqshy Radiance Icon"),
+            new AuraIconSpec(RighteousConflagrationEffectId, RighteousConflagrationCsvIconId, "abi_em_righteousconflagration.dds", "Righteous Conflag Icon"),
+            new AuraIconSpec(KhainesWhisperEffectId, KhainesWhisperCsvIconId, "abi_em_khaineswhisper.dds", "Khaine Whisper Icon"),
+            new AuraIconSpec(GrimnirsFrenzyEffectId, GrimnirsFrenzyCsvIconId, "abi_em_grimnirsfrenzy.dds", "Grimnir Frenzy Icon"),
+            new AuraIconSpec(ChraceanPrideEffectId, ChraceanPrideCsvIconId, "abi_em_chraceanpride.dds", "Chracean Pride Icon"),
+            new AuraIconSpec(FlakShrapnelEffectId, FlakShrapnelCsvIconId, "abi_em_flakshrapnel.dds", "Flak Shrapnel Icon"),
+            new AuraIconSpec(DharsVortexEffectId, DharsVortexCsvIconId, "abi_em_dharsvortex.dds", "Dhar Vortex Icon"),
+            new AuraIconSpec(VenomousShroudEffectId, VenomousShroudCsvIconId, "abi_em_venomousshroud.dds", "Venomous Shroud Icon"),
+            new AuraIconSpec(GiftOfTheChangelingEffectId, GiftOfTheChangelingCsvIconId, "abi_em_giftofthechangeling.dds", "Changeling Gift Icon"),
+            new AuraIconSpec(WaaaghChopEffectId, WaaaghChopCsvIconId, "abi_em_waaaghchop.dds", "Waaagh Chop Icon"),
+            new AuraIconSpec(DiskOfDharEffectId, DiskOfDharCsvIconId, "abi_em_diskofdhar.dds", "Disk of Dhar Icon"),
+            new AuraIconSpec(BitingSwarmEffectId, BitingSwarmCsvIconId, "abi_em_bitingswarm.dds", "Biting Swarm Icon")
         };
 
         private struct NameSpec
