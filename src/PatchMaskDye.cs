@@ -83,7 +83,7 @@ namespace Launcher
             public override string ToString()
             {
                 return (Ok ? "PASS" : (Skipped ? "SKIPPED" : "FAIL"))
-                    + " build=20260929-maskDye1 tints written=" + TintsWritten + " already=" + TintsAlready
+                    + " build=" + Build + " tints written=" + TintsWritten + " already=" + TintsAlready
                     + " flags written=" + FlagsWritten + " already=" + FlagsAlready
                     + " art2 +" + Art2Growth + "B art +" + ArtGrowth + "B " + Ms + "ms"
                     + (Reason.Length > 0 ? " (" + Reason + ")" : "");
@@ -101,7 +101,7 @@ namespace Launcher
             Action<string> I = delegate(string m) { try { if (info != null) info("mask dye: " + m); } catch { } };
             Action<string> W = delegate(string m) { try { if (warn != null) warn("mask dye: " + m); } catch { } };
             // A null warRunning falls back to DefaultWarRunning.
-            try { Run2(gameRoot, payloadDir, launcherDir, I, W, warRunning ?? new Func<bool>(DefaultWarRunning), r); }
+            try { Inject(gameRoot, payloadDir, launcherDir, I, W, warRunning ?? new Func<bool>(DefaultWarRunning), r); }
             catch (Exception ex)
             {
                 // tints are written into art2 BEFORE any figleaf touch, so a late
@@ -112,7 +112,7 @@ namespace Launcher
             r.Ms = sw.ElapsedMilliseconds;
             // The stamp is written only on success; skips and failures leave none.
             if (r.Ok) WriteStamp(gameRoot, r, W);
-            (r.Ok || r.Skipped ? (Action<string>)I : W)("RESULT " + r);
+            (r.Ok || r.Skipped ? I : W)("RESULT " + r);
             return r;
         }
 
@@ -122,7 +122,7 @@ namespace Launcher
         private static void Skip(Result r, Action<string> I, string why)
         { r.Skipped = true; r.Reason = why; I("skip - " + why); }
 
-        private static void Run2(string gameRoot, string payloadDir, string launcherDir,
+        private static void Inject(string gameRoot, string payloadDir, string launcherDir,
             Action<string> I, Action<string> W, Func<bool> warRunning, Result r)
         {
             I("BEGIN build=" + Build + " gameRoot=" + gameRoot);
@@ -131,7 +131,7 @@ namespace Launcher
             // The skip file is honoured in either folder; a null or empty launcherDir is ignored.
             foreach (string d in new[] { gameRoot, launcherDir })
                 if (!string.IsNullOrEmpty(d) && File.Exists(Path.Combine(d, SkipFlagFileName)))
-                { Skip(r, I, "skip-mask-dye-inject.txt in " + d); return; }
+                { Skip(r, I, SkipFlagFileName + " in " + d); return; }
             if (warRunning()) { Skip(r, I, "WAR is running - close it and press Play again"); return; }
             string art = Path.Combine(gameRoot, "art.myp"), art2 = Path.Combine(gameRoot, "art2.myp");
             if (!File.Exists(art) || !File.Exists(art2)) { Skip(r, I, "art.myp/art2.myp missing"); return; }
@@ -161,18 +161,18 @@ namespace Launcher
             }
             catch { }
             // Length taken before any write, so Art2Growth is the number of bytes added.
-            long g0 = new FileInfo(art2).Length;
+            long art2Length = new FileInfo(art2).Length;
 
             // 3) art2: write anything missing, then read back and check the index
             var pending = new List<KeyValuePair<long, byte[]>>();
-            int prevCount;
-            Dictionary<long, ulong> offs;
+            int art2Count;
+            Dictionary<long, ulong> art2Offsets;
             // This read-only pass takes the offset and count snapshot before any write.
             using (var fs = new FileStream(art2, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 var m = new WarZoneLib.MYP(WarZoneLib.MythicPackage.ART2, fs);
-                offs = Offsets(m);
-                prevCount = m.Enteries.Count;
+                art2Offsets = Offsets(m);
+                art2Count = m.Enteries.Count;
                 foreach (var kv in tints)
                 {
                     WarZoneLib.MYP.MFTEntry e;
@@ -223,7 +223,7 @@ namespace Launcher
                     { r.Reason = "art2 readback FAIL " + kv.Key.ToString("X16"); W(r.Reason); return; }
                 }
                 int moved = 0;
-                foreach (var kv in offs)
+                foreach (var kv in art2Offsets)
                 {
                     // Rewritten tint entries are skipped here because their offsets can change
                     // when the data is replaced.
@@ -234,25 +234,25 @@ namespace Launcher
                 // The entry count must grow by exactly the number of keys added, and every entry
                 // outside the tint set must keep its offset; otherwise the run fails and no stamp
                 // is written.
-                if (moved != 0 || m.Enteries.Count != prevCount + newEnt)
-                { r.Reason = "art2 index check FAIL moved=" + moved + " count " + prevCount + "->" + m.Enteries.Count; W(r.Reason); return; }
+                if (moved != 0 || m.Enteries.Count != art2Count + newEnt)
+                { r.Reason = "art2 index check FAIL moved=" + moved + " count " + art2Count + "->" + m.Enteries.Count; W(r.Reason); return; }
             }
-            r.Art2Growth = new FileInfo(art2).Length - g0;
+            r.Art2Growth = new FileInfo(art2).Length - art2Length;
             I("art2.myp tints OK written=" + r.TintsWritten + " already=" + r.TintsAlready + " +" + r.Art2Growth + "B");
 
             // 4) art.myp: read figleaf, locate the records by name+fields,
             //    flag=3 on all 9, rewrite compressed with the entry's own header
-            long g1 = new FileInfo(art).Length;
-            var hn = WarZoneLib.MYP.HashWAR(FigleafName);
-            byte[] plain; Dictionary<long, ulong> offs2; int prevCount2;
+            long artLength = new FileInfo(art).Length;
+            var figleafHash = WarZoneLib.MYP.HashWAR(FigleafName);
+            byte[] plain; Dictionary<long, ulong> artOffsets; int artCount;
             using (var fs = new FileStream(art, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 var m = new WarZoneLib.MYP(WarZoneLib.MythicPackage.ART, fs);
                 WarZoneLib.MYP.MFTEntry fe;
-                if (!m.Enteries.TryGetValue(hn, out fe)) { r.Reason = "figleaf.db missing in art.myp"; W(r.Reason); return; }
+                if (!m.Enteries.TryGetValue(figleafHash, out fe)) { r.Reason = "figleaf.db missing in art.myp"; W(r.Reason); return; }
                 plain = m.ReadFile(fe);
-                offs2 = Offsets(m);
-                prevCount2 = m.Enteries.Count;
+                artOffsets = Offsets(m);
+                artCount = m.Enteries.Count;
             }
             // Hash of the unmodified figleaf; its first 8 characters go into the messages.
             string fsha = Sha(plain);
@@ -287,30 +287,30 @@ namespace Launcher
                 {
                     var m = new WarZoneLib.MYP(WarZoneLib.MythicPackage.ART, fs);
                     // The figleaf entry is rewritten using its own current header as the donor.
-                    if (!m.WriteCompressedAssetWithDonorHeader(hn, mod, m.Enteries[hn]))
+                    if (!m.WriteCompressedAssetWithDonorHeader(figleafHash, mod, m.Enteries[figleafHash]))
                     { r.Reason = "art.myp figleaf write failed"; W(r.Reason); return; }
                 }
                 r.FlagsWritten = flagTouched.Count;
                 using (var fs = new FileStream(art, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     var m = new WarZoneLib.MYP(WarZoneLib.MythicPackage.ART, fs);
-                    var e = m.Enteries[hn];
+                    var e = m.Enteries[figleafHash];
                     if (e.Compressed != 1 || !Equal(m.ReadFile(e), mod))
                     { r.Reason = "art.myp figleaf readback FAIL"; W(r.Reason); return; }
                     int moved = 0;
-                    foreach (var kv in offs2)
+                    foreach (var kv in artOffsets)
                     {
                         // The figleaf entry is exempt because rewriting it can move it; no entry
-                        // is added, so the count must stay at prevCount2.
-                        if (kv.Key == hn) continue;
+                        // is added, so the count must stay at artCount.
+                        if (kv.Key == figleafHash) continue;
                         WarZoneLib.MYP.MFTEntry e2;
                         if (!m.Enteries.TryGetValue(kv.Key, out e2) || e2.Offset != kv.Value) moved++;
                     }
-                    if (moved != 0 || m.Enteries.Count != prevCount2) { r.Reason = "art.myp index check FAIL moved=" + moved; W(r.Reason); return; }
+                    if (moved != 0 || m.Enteries.Count != artCount) { r.Reason = "art.myp index check FAIL moved=" + moved; W(r.Reason); return; }
                 }
             }
             // This is 0 when every flag was already 3.
-            r.ArtGrowth = new FileInfo(art).Length - g1;
+            r.ArtGrowth = new FileInfo(art).Length - artLength;
             I("art.myp figleaf flags OK written=" + r.FlagsWritten + " already=" + r.FlagsAlready + " +" + r.ArtGrowth + "B");
             r.Ok = true;
         }
@@ -330,18 +330,18 @@ namespace Launcher
                 throw new InvalidDataException("not a v32 figleaf.db");
             uint nc = BitConverter.ToUInt32(d, 12);
             int off = (int)BitConverter.ToUInt32(d, 16);
-            var numbers = new HashSet<string>();
+            var names = new HashSet<string>();
             // Two names per fig, 18 in all.
-            foreach (string f in Figs) { numbers.Add(f + ".png"); numbers.Add(f + "_tint_01.png"); }
+            foreach (string f in Figs) { names.Add(f + ".png"); names.Add(f + "_tint_01.png"); }
             var hits = new Dictionary<string, List<uint>>();
             for (uint i = 0; i < nc; i++)
             {
-                // A name with no terminator throws; Run2 catches that and reports it as a locate
+                // A name with no terminator throws; Inject catches that and reports it as a locate
                 // failure.
                 int term = Array.IndexOf(d, (byte)0, off + 5);
                 if (term < 0) throw new InvalidDataException("name table truncated");
                 string s = Encoding.ASCII.GetString(d, off + 5, term - off - 5);
-                if (numbers.Contains(s))
+                if (names.Contains(s))
                 {
                     List<uint> ids;
                     // A name may occur more than once; all its indexes are kept, and a record may
@@ -360,8 +360,8 @@ namespace Launcher
             var attrs = new Dictionary<string, int>();
             foreach (string f in Figs)
             {
-                List<uint> fg, db;
-                if (!hits.TryGetValue(f + ".png", out fg) || !hits.TryGetValue(f + "_tint_01.png", out db))
+                List<uint> pngIds, tintIds;
+                if (!hits.TryGetValue(f + ".png", out pngIds) || !hits.TryGetValue(f + "_tint_01.png", out tintIds))
                     throw new InvalidDataException("names not found for " + f);
                 int attr = -1, matches = 0;
                 for (int i = 0; i < cnt; i++)
@@ -369,8 +369,8 @@ namespace Launcher
                     int o = dof + i * 60;
                     // A record matches only with the expected signature, the fig's .png name id at
                     // 12, all ones at 28, and its _tint_01.png name id at 44.
-                    if (BitConverter.ToUInt32(d, o) != 1179415662u || !fg.Contains(BitConverter.ToUInt32(d, o + 12))
-                        || BitConverter.ToUInt32(d, o + 28) != 0xFFFFFFFFu || !db.Contains(BitConverter.ToUInt32(d, o + 44)))
+                    if (BitConverter.ToUInt32(d, o) != 1179415662u || !pngIds.Contains(BitConverter.ToUInt32(d, o + 12))
+                        || BitConverter.ToUInt32(d, o + 28) != 0xFFFFFFFFu || !tintIds.Contains(BitConverter.ToUInt32(d, o + 44)))
                         continue;
                     // Example: dof=4000 and i=2 give o=4120, so the flag is byte 4129.
                     attr = o + 9; matches++;
