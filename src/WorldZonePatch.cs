@@ -425,33 +425,33 @@ namespace Launcher
                             Sidecar sc, string sidePath, Action<string> log)
         {
             Pending pd = sc.pending;
-            byte[] pending = Hex(pd.before_record);
+            byte[] beforeRec = Hex(pd.before_record);
             string verdict;
             // An unchanged record means the write stopped before the MFT update. Any appended
             // bytes are unreachable and are simply left in place.
-            if (BytesEqual(ReadRecord(fs, pd.mft_offset), pending))
+            if (BytesEqual(ReadRecord(fs, pd.mft_offset), beforeRec))
                 verdict = "record unchanged (write stopped before the MFT update)";
             else
             {
-                string cls2 = "other";
+                string cls = "other";
                 try
                 {
-                    MYP l = OpenMyp(fs);
+                    MYP myp = OpenMyp(fs);
                     long rh = long.Parse(pd.hash);
                     int idx = Array.IndexOf(hashes, rh);
                     // A changed record is trusted only if its hash belongs to this manifest and
                     // the entry still sits at the recorded slot. Otherwise it counts as "other"
                     // and is overwritten.
-                    if (idx >= 0 && l.Enteries.ContainsKey(rh) && l.Enteries[rh].MFTEntryOffset == pd.mft_offset)
-                        cls2 = ClassifyOne(l, m.files[idx], rh);
+                    if (idx >= 0 && myp.Enteries.ContainsKey(rh) && myp.Enteries[rh].MFTEntryOffset == pd.mft_offset)
+                        cls = ClassifyOne(myp, m.files[idx], rh);
                 }
-                catch { cls2 = "other"; }
-                if (cls2 == "patched" || cls2 == "stock")
-                    verdict = "record write had completed (" + cls2 + ")";
+                catch { cls = "other"; }
+                if (cls == "patched" || cls == "stock")
+                    verdict = "record write had completed (" + cls + ")";
                 else
                 {
-                    WriteRecord(fs, pd.mft_offset, pending);
-                    verdict = "torn / unknown record (" + cls2 + ") - previous record restored";
+                    WriteRecord(fs, pd.mft_offset, beforeRec);
+                    verdict = "torn / unknown record (" + cls + ") - previous record restored";
                 }
             }
             // Pending is cleared whatever the verdict, so recovery runs at most once per
