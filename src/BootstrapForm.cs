@@ -155,20 +155,20 @@ namespace Launcher
                     Report("Install complete.", 100, 100);
                     // Results are applied on the UI thread. InstallRoot is set before Close so the
                     // caller sees it once the dialog returns OK.
-                    Post(new Action(() =>
+                    Post(() =>
                     {
                         InstallRoot = root;
                         _busy = false;
                         DialogResult = DialogResult.OK;
                         Close();
-                    }));
+                    });
                 }
                 catch (Exception ex)
                 {
                     // The message is built on the worker before marshalling, so the UI callback
                     // only displays it.
                     string msg = TlsConfig.FriendlyError(ex);
-                    Post(new Action(() =>
+                    Post(() =>
                     {
                         _busy = false;
                         _go.Enabled = true;
@@ -182,7 +182,7 @@ namespace Launcher
                         _bar.Value = 0;
                         _status.Text = "Install failed: " + msg;
                         MessageBox.Show(this, msg, "Warhammer Online Installer — install failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    }));
+                    });
                 }
             }) { IsBackground = true }.Start();
         }
@@ -208,7 +208,7 @@ namespace Launcher
             // dropped instead of being marshalled.
             if (IsDisposed)
                 return;
-            Post(new Action(() =>
+            Post(() =>
             {
                 // A total of zero or less means the size is unknown, so the bar switches to
                 // marquee and shows only the message.
@@ -235,7 +235,7 @@ namespace Launcher
                     }
                     _status.Text = msg;
                 }
-            }));
+            });
         }
 
         /// <summary>
